@@ -269,21 +269,21 @@ namespace SqlServerStandIn
             reader.ReadUInt16();
             var values = new Dictionary<string, object>(StringComparer.OrdinalIgnoreCase);
             var outputs = new List<Tuple<int, string, byte>>();
-            var statement = new List<string>();
+            string statement = null;
             for (int ordinal = 0; reader.BaseStream.Position < reader.BaseStream.Length; ordinal++)
             {
                 var name = TokenWriter.Unicode(reader.ReadBytes(reader.ReadByte() * 2));
                 var status = reader.ReadByte();
                 var type = reader.ReadByte();
                 var value = TokenWriter.ReadValue(reader, type);
-                if (ordinal < 2)
-                    statement.Add((string)value);
-                else
+                if (ordinal == 0)
+                    statement = (string)value;
+                else if (ordinal > 1)
                     values[name] = value;
                 if ((status & 1) != 0)
                     outputs.Add(Tuple.Create(ordinal, name, type));
             }
-            Respond(statement[0], values, outputs, output);
+            Respond(statement, values, outputs, output);
         }
 
         void Respond(string sql, Dictionary<string, object> values, List<Tuple<int, string, byte>> outputs, TokenWriter output)
@@ -310,7 +310,7 @@ namespace SqlServerStandIn
     }
 
     /// <summary>Writes the tokens of a TDS reply, and reads the typed values of an RPC.</summary>
-    public class TokenWriter
+    class TokenWriter
     {
         public const byte Int = 0x26, Bit = 0x68, Guid = 0x24, DateTime = 0x6F, NVarChar = 0xE7;
         static readonly byte[] collation = { 0x09, 0x04, 0xD0, 0x00, 0x34 };
