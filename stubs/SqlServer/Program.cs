@@ -1,5 +1,5 @@
 // A stand-in for Microsoft SQL Server, for this library's tests and example only; it is not SQL
-// Server. It speaks the part of TDS that System.Data.SqlClient uses for the library's jobs
+// Server. It speaks the part of TDS that System.Data.SqlClient uses for this library
 // (PRELOGIN without encryption, any LOGIN7, SQL batches, RPC sp_executesql, transaction requests)
 // and runs the T-SQL on an in-memory SQLite database, rewriting only what SQLite lacks.
 // Usage: mono SqlServer.exe <schema.sql> [port]   (the port is 1433 unless one is given)
